@@ -58,7 +58,7 @@ public class PortforwardBackground : IHostedService
 
     private Process? KubectlPortward(string? svc, int port, string? ns = "development", int targetPort = 8080)
     {
-        var info = new ProcessStartInfo("kubectl.exe");
+        var info = new ProcessStartInfo("kubectl");
         info.ArgumentList.Add("port-forward");
         info.ArgumentList.Add("-n");
         info.ArgumentList.Add(ns!);
@@ -71,14 +71,14 @@ public class PortforwardBackground : IHostedService
 
     private bool CheckKubectl()
     {
-        var info = new ProcessStartInfo("kubectl.exe");
+        var info = new ProcessStartInfo("kubectl");
         info.ArgumentList.Add("version");
         info.RedirectStandardOutput = true;
         info.RedirectStandardError = true;
         Process? p;
         try
         {
-            // Win32Exception here means kubectl.exe could not be launched, typically because it is
+            // Win32Exception here means kubectl could not be launched, typically because it is
             // not on the path.
             p = Process.Start(info);
         }
