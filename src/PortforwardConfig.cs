@@ -1,6 +1,7 @@
 using System.Formats.Asn1;
 using System.Globalization;
 using CsvHelper;
+using CsvHelper.Configuration;
 using Microsoft.Extensions.Primitives;
 using Yarp.ReverseProxy.Configuration;
 using Yarp.ReverseProxy.Forwarder;
@@ -27,7 +28,7 @@ public class PortforwardConfig : IProxyConfig
             throw new FileNotFoundException(csvPath);
         }
         using var i = new StreamReader(csvPath);
-        using var r = new CsvReader(i, CultureInfo.InvariantCulture, false);
+        using var r = new CsvReader(i, new CsvConfiguration(CultureInfo.InvariantCulture) { HeaderValidated = null, MissingFieldFound = null }, false);
         // Reads all rows eagerly so the reader and file can be closed when the constructor
         // returns.
         _svcPorts = r.GetRecords<ForwardConfig>().ToList();
