@@ -70,11 +70,10 @@ public class HostsModifer
     }
     private bool CheckAdmin()
     {
-        // Non-Windows platforms are assumed writable; a write without root rights fails when the
-        // file is opened.
+        // Non-Windows platforms need root rights to write the hosts file.
         if (Environment.OSVersion.Platform != PlatformID.Win32NT)
         {
-            return true;
+            return Environment.IsPrivilegedProcess;
         }
         var i = WindowsIdentity.GetCurrent();
         var u = new WindowsPrincipal(i);

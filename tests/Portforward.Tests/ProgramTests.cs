@@ -78,6 +78,25 @@ public class ProgramTests
     }
 
     [Fact]
+    public async Task WithoutRootPrintsMissingHostsLinesAndStillForwards()
+    {
+        var csv = WriteCsv($"pf-test-nonroot,{FreePort()},{FreePort()},development");
+        File.SetUnixFileMode(csv, UnixFileMode.UserRead | UnixFileMode.OtherRead);
+        var stubs = Path.Combine(RepoRoot(), "stubs");
+        var (program, stdout, stderr) = StartProgram(csv, FreePort(), stubs + ":" + Environment.GetEnvironmentVariable("PATH"), "nobody");
+        try
+        {
+            Assert.True(await Eventually(() => Task.FromResult(
+                Lines(stdout).Any(l => l.StartsWith("[Forward]pf-test-nonroot ")) && Lines(stderr).Contains("127.0.0.1 pf-test-nonroot"))), stderr.ToString());
+            Assert.DoesNotContain("127.0.0.1 pf-test-nonroot", File.ReadAllLines(HostsPath));
+        }
+        finally
+        {
+            Stop(program);
+        }
+    }
+
+    [Fact]
     public void ModifyHostsAddsOnlyMissingLinesAndKeepsTheRest()
     {
         var before = File.ReadAllLines(HostsPath);
@@ -96,10 +115,15 @@ public class ProgramTests
         }
     }
 
-    private static (Process, StringBuilder, StringBuilder) StartProgram(string csv, int port, string path)
+    private static (Process, StringBuilder, StringBuilder) StartProgram(string csv, int port, string path, string? user = null)
     {
         var dll = typeof(PortforwardConfig).Assembly.Location;
-        var info = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet", [dll, "--csv", csv, "--port", port.ToString()])
+        string[] command = [Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet", dll, "--csv", csv, "--port", port.ToString()];
+        if (user != null)
+        {
+            command = ["runuser", "-u", user, "--", .. command];
+        }
+        var info = new ProcessStartInfo(command[0], command[1..])
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
