@@ -18,9 +18,9 @@ public class HostsModifer
             {
                 Console.Error.WriteLine("部分服务未能自动添加到hosts文件，请以管理员身份运行程序,或手动添加一下hosts 配置");
                 Console.Error.WriteLine("========================================");
-                foreach (var v in _config.SvcPorts.Where(svc => !hosts.Contains(SvcToHosts(svc))))
+                foreach (var svc in _config.SvcPorts.Where(svc => !hosts.Contains(SvcToHosts(svc))))
                 {
-                    Console.Error.WriteLine(this.SvcToHosts(v));
+                    Console.Error.WriteLine(this.SvcToHosts(svc));
                 }
                 Console.Error.WriteLine("========================================");
             }
@@ -75,8 +75,8 @@ public class HostsModifer
         {
             return Environment.IsPrivilegedProcess;
         }
-        var i = WindowsIdentity.GetCurrent();
-        var u = new WindowsPrincipal(i);
-        return u.IsInRole(WindowsBuiltInRole.Administrator);
+        var identity = WindowsIdentity.GetCurrent();
+        var principal = new WindowsPrincipal(identity);
+        return principal.IsInRole(WindowsBuiltInRole.Administrator);
     }
 }

@@ -27,11 +27,11 @@ public class PortforwardConfig : IProxyConfig
         {
             throw new FileNotFoundException(csvPath);
         }
-        using var i = new StreamReader(csvPath);
-        using var r = new CsvReader(i, new CsvConfiguration(CultureInfo.InvariantCulture) { HeaderValidated = null, MissingFieldFound = null }, false);
+        using var reader = new StreamReader(csvPath);
+        using var csv = new CsvReader(reader, new CsvConfiguration(CultureInfo.InvariantCulture) { HeaderValidated = null, MissingFieldFound = null }, false);
         // Reads all rows eagerly so the reader and file can be closed when the constructor
         // returns.
-        _svcPorts = r.GetRecords<ForwardConfig>().ToList();
+        _svcPorts = csv.GetRecords<ForwardConfig>().ToList();
         // The token source is never cancelled, so YARP never sees a configuration change.
         ChangeToken = new CancellationChangeToken(_cts.Token);
     }
