@@ -46,13 +46,11 @@ public class HostsModifer
 
     private string[] ReadHosts()
     {
-        string hostsPath = HostsFilePath();
-        return File.ReadAllLines(hostsPath);
+        return File.ReadAllLines(HostsFilePath());
     }
     private StreamWriter HostsStreamWriter()
     {
-        var p = HostsFilePath();
-        return new StreamWriter(p, true);
+        return new StreamWriter(HostsFilePath(), true);
     }
     private static string HostsFilePath()
     {

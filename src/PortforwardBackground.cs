@@ -62,7 +62,7 @@ public class PortforwardBackground : IHostedService
         info.ArgumentList.Add("port-forward");
         info.ArgumentList.Add("-n");
         info.ArgumentList.Add(ns!);
-        info.ArgumentList.Add($"svc/" + svc);
+        info.ArgumentList.Add("svc/" + svc);
         // Maps local SourcePort to the service's TargetPort, e.g. 9001:8080.
         info.ArgumentList.Add($"{port}:{targetPort}");
 
@@ -88,6 +88,6 @@ public class PortforwardBackground : IHostedService
         }
         // Blocks startup until "kubectl version" exits; output is redirected but never read.
         p!.WaitForExit();
-        return p!.ExitCode == 0;
+        return p.ExitCode == 0;
     }
 }

@@ -14,7 +14,6 @@ class Program
         // Only the option values are read; the parsed command is never invoked.
         var parseResult = rootCommand.Parse(args);
         var csv = parseResult.GetValueForOption(csvOption) ?? "data.csv";
-        WebApplication app;
 
         var port = parseResult.GetValueForOption(portOption) ?? 8080;
         // Kestrel accepts only HTTP/2 on all interfaces, defaulting to port 8080; clients must
@@ -35,7 +34,7 @@ class Program
         builder.Services.AddSingleton<HostsModifer>();
         builder.Services.AddReverseProxy();
         builder.Services.AddHostedService<PortforwardBackground>();
-        app = builder.Build();
+        var app = builder.Build();
         app.MapReverseProxy();
         app.Run();
     }
